@@ -51,7 +51,6 @@ namespace RalneRio
 				new MenuItem("About...", new System.EventHandler(this.menuItemAbout_Click)),
 				new MenuItem("Exit", new System.EventHandler(this.menuItemExit_Click)) });
 			this.notifyIcon.Visible = true;
-			this.ShowInTaskbar = false;
 			
 			if (this.AutoUpdate == true)
 			{
