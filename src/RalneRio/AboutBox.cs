@@ -242,7 +242,7 @@ namespace RalneRio
 			}
 
 			// open the download webpage...
-			System.Diagnostics.Process.Start("http://downloads.example/PC/JalteTorStudioPC-" + this.ProductAvailable + ".exe");
+			System.Diagnostics.Process.Start("https://downloads.example/PC/JalteTorStudioPC-" + Uri.EscapeDataString(this.ProductAvailable) + ".exe");
 		}
 		
 		private void textBoxProductVersion_TextChanged(object sender, System.EventArgs e)
