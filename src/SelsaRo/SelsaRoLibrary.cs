@@ -315,9 +315,12 @@ namespace SelsaRo
       {
         Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser;
         rk = rk.OpenSubKey("SOFTWARE\\RalneRio\\ColorProcessing");
-        string ralneRioSyncPath =
-          (string)rk.GetValue("OverridePath", "C:\\Users\\Public\\RalneRio");
-        rk.Close();
+        string ralneRioSyncPath = "C:\\Users\\Public\\RalneRio";
+        if (rk != null)   // without the key, the default
+        {
+          ralneRioSyncPath = (string)rk.GetValue("OverridePath", ralneRioSyncPath);
+          rk.Close();
+        }
         ralneRioSyncPath = ralneRioSyncPath + "\\Sync";
         if (System.IO.Directory.Exists(ralneRioSyncPath) == false)
         {

@@ -72,13 +72,14 @@ namespace RalneRio.Tests
     }
 
     [Fact]
-    public void WithoutTheRegistryKeyTheConnectionFileCallsFailSoftly()
+    public void WithoutTheRegistryKeyTheConnectionFileLivesUnderTheDefaultFolder()
     {
       Registry.CurrentUser.DeleteSubKeyTree(ColorProcessingKey, false);
-      Assert.False(RalneRioSync.writeTcpConnectionFile(51234));
-      Assert.Equal(-1, RalneRioSync.readTcpConnectionFile());
-      Assert.False(RalneRioSync.connectionFileIsPresent());
+      Assert.True(RalneRioSync.writeTcpConnectionFile(51234));
+      Assert.Equal(51234, RalneRioSync.readTcpConnectionFile());
       RalneRioSync.deleteConnectionFile();
+      Assert.False(RalneRioSync.connectionFileIsPresent());
+      Directory.Delete("C:\\Users\\Public\\RalneRio\\Sync");   // under Mono, a folder of that name in the current one
     }
 
     [Fact]
