@@ -44,9 +44,9 @@ namespace SelsaRo
 
 		private void initialize()
 		{
-      activeMetadataUpdatersHashtable = new Hashtable();
-      threeDDisplayTypeUpdatersHashtable = new Hashtable();
-      demosaicTypeUpdatersHashtable = new Hashtable();
+      activeMetadataUpdatersHashtable = Hashtable.Synchronized(new Hashtable());
+      threeDDisplayTypeUpdatersHashtable = Hashtable.Synchronized(new Hashtable());
+      demosaicTypeUpdatersHashtable = Hashtable.Synchronized(new Hashtable());
 		}
 
     // *************************************************
@@ -82,14 +82,21 @@ namespace SelsaRo
         return;
       }
 
-      // otherwise, run through the hash table
-      foreach(DictionaryEntry de in activeMetadataUpdatersHashtable)
+      // otherwise, run through a copy of the hash table (other apps may change it meanwhile)
+      foreach(DictionaryEntry de in (Hashtable)activeMetadataUpdatersHashtable.Clone())
       {
         if (((string)de.Key) != sendingObjectKey)     // don't redo the loop back to the updater
         {
           if (((UpdateActiveMetadata)de.Value) != null)   // don't call something that's null
           {
-            ((UpdateActiveMetadata)de.Value)(a);
+            try
+            {
+              ((UpdateActiveMetadata)de.Value)(a);
+            }
+            catch
+            {
+              activeMetadataUpdatersHashtable.Remove(de.Key);   // the app has gone, or its updater fails: drop it
+            }
           }
         }
       }
@@ -128,14 +135,21 @@ namespace SelsaRo
         return;
       }
       
-      // otherwise, run through the hash table
-      foreach(DictionaryEntry de in threeDDisplayTypeUpdatersHashtable)
+      // otherwise, run through a copy of the hash table (other apps may change it meanwhile)
+      foreach(DictionaryEntry de in (Hashtable)threeDDisplayTypeUpdatersHashtable.Clone())
       {
         if (((string)de.Key) != sendingObjectKey)     // don't redo the loop back to the updater
         {
           if (((Update3DDisplayType)de.Value) != null)   // don't call something that's null
           {
-            ((Update3DDisplayType)de.Value)(newSelection);
+            try
+            {
+              ((Update3DDisplayType)de.Value)(newSelection);
+            }
+            catch
+            {
+              threeDDisplayTypeUpdatersHashtable.Remove(de.Key);   // the app has gone, or its updater fails: drop it
+            }
           }
         }
       }
@@ -175,14 +189,21 @@ namespace SelsaRo
         return;
       }
       
-      // otherwise, run through the hash table
-      foreach(DictionaryEntry de in demosaicTypeUpdatersHashtable)
+      // otherwise, run through a copy of the hash table (other apps may change it meanwhile)
+      foreach(DictionaryEntry de in (Hashtable)demosaicTypeUpdatersHashtable.Clone())
       {
         if (((string)de.Key) != sendingObjectKey)     // don't redo the loop back to the updater
         {
           if (((UpdateDemosaicType)de.Value) != null)   // don't call something that's null
           {
-            ((UpdateDemosaicType)de.Value)(newSelection);
+            try
+            {
+              ((UpdateDemosaicType)de.Value)(newSelection);
+            }
+            catch
+            {
+              demosaicTypeUpdatersHashtable.Remove(de.Key);   // the app has gone, or its updater fails: drop it
+            }
           }
         }
       }

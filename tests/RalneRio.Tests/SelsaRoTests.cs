@@ -45,6 +45,29 @@ namespace RalneRio.Tests
     }
 
     [Fact]
+    public void ABroadcastDropsAFailingUpdaterAndStillReachesTheOthers()
+    {
+      RalneRioSync sync = new RalneRioSync();
+      ArrayList heard = new ArrayList();
+      // "gone" stands for an app that has exited: calling it back fails
+      sync.setActiveMetadataUpdater("gone", m => { throw new RemotingException("Connection refused"); });
+      sync.setThreeDDisplayTypeUpdater("gone", n => { throw new RemotingException("Connection refused"); });
+      sync.setDemosaicTypeUpdater("gone", n => { throw new RemotingException("Connection refused"); });
+      sync.setActiveMetadataUpdater("b", m => heard.Add("metadata"));
+      sync.setThreeDDisplayTypeUpdater("b", n => heard.Add("3d"));
+      sync.setDemosaicTypeUpdater("b", n => heard.Add("demosaic"));
+
+      sync.activeMetadataUpdated("a", new ArrayList());
+      sync.threeDDisplayTypeUpdated("a", 1);
+      sync.demosaicTypeUpdated("a", 1);
+
+      Assert.Equal(new[] { "metadata", "3d", "demosaic" }, heard.ToArray());
+      Assert.True(sync.setActiveMetadataUpdater("gone", m => { }));
+      Assert.True(sync.setThreeDDisplayTypeUpdater("gone", n => { }));
+      Assert.True(sync.setDemosaicTypeUpdater("gone", n => { }));
+    }
+
+    [Fact]
     public void ConnectionFileLivesUnderTheOverridePath()
     {
       string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
