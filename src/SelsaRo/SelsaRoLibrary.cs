@@ -49,6 +49,12 @@ namespace SelsaRo
       demosaicTypeUpdatersHashtable = Hashtable.Synchronized(new Hashtable());
 		}
 
+    // no lease: the object, and the updaters registered on it, live as long as the host
+    public override object InitializeLifetimeService()
+    {
+      return null;
+    }
+
     // *************************************************
     // Active Metadata UPDATE:
     // *************************************************

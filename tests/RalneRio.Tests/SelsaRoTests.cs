@@ -119,6 +119,7 @@ namespace RalneRio.Tests
         string url = channel.GetUrlsForUri(RalneRioSync.getRalneRioSyncURI())[0];
         RalneRioSync sync = (RalneRioSync)Activator.GetObject(typeof(RalneRioSync), url);
         Assert.True(RemotingServices.IsTransparentProxy(sync));
+        Assert.Null(RemotingServices.GetLifetimeService(sync));   // no lease ends it while the host runs
 
         Assert.Equal(42, sync.getTestValue());
         sync.setTestValue(7);
