@@ -168,7 +168,7 @@ namespace SelsaRo
     // allow other RalneRio apps to have their demosaic type updated
     // when changes are made in other apps
 
-    public bool setDemosaicTypeUpdater(string sendingObjectKey, UpdateDemosaicType utddt)
+    public bool setDemosaicTypeUpdater(string sendingObjectKey, UpdateDemosaicType udt)
     {
       // if there's already a registry entry with this name, return failure
       if (demosaicTypeUpdatersHashtable.ContainsKey(sendingObjectKey) == true)
@@ -176,7 +176,7 @@ namespace SelsaRo
         return false;
       }
       // otherwise, add it to the table and return success
-      demosaicTypeUpdatersHashtable.Add(sendingObjectKey, utddt);
+      demosaicTypeUpdatersHashtable.Add(sendingObjectKey, udt);
       return true;
     }
 
