@@ -93,7 +93,7 @@ namespace SelsaRo
       {
         if (((string)de.Key) != sendingObjectKey)     // don't redo the loop back to the updater
         {
-          if (((UpdateActiveMetadata)de.Value) != null)   // don't call something that's null
+          if (de.Value != null)   // don't call something that's null
           {
             try
             {
@@ -146,7 +146,7 @@ namespace SelsaRo
       {
         if (((string)de.Key) != sendingObjectKey)     // don't redo the loop back to the updater
         {
-          if (((Update3DDisplayType)de.Value) != null)   // don't call something that's null
+          if (de.Value != null)   // don't call something that's null
           {
             try
             {
@@ -200,7 +200,7 @@ namespace SelsaRo
       {
         if (((string)de.Key) != sendingObjectKey)     // don't redo the loop back to the updater
         {
-          if (((UpdateDemosaicType)de.Value) != null)   // don't call something that's null
+          if (de.Value != null)   // don't call something that's null
           {
             try
             {
